@@ -24,6 +24,7 @@ public sealed class WindowsRuntimeService : ServiceBase
     private FileStream selectorLock;
     private bool stopping;
     private bool assigned;
+    private Thread watchdog;
 
     [StructLayout(LayoutKind.Sequential)] private struct Basic {
         public long processTime, jobTime; public uint flags; public UIntPtr minWorking, maxWorking; public uint activeLimit;
@@ -136,7 +137,7 @@ public sealed class WindowsRuntimeService : ServiceBase
                 IntPtr retained;
                 if (!DuplicateHandle(GetCurrentProcess(), process, GetCurrentProcess(), out retained, 0, false, 2))
                     throw new Win32Exception();
-                Thread watchdog = new Thread(delegate(){ MonitorChild(retained); });
+                watchdog = new Thread(delegate(){ MonitorChild(retained); });
                 watchdog.IsBackground = true;
                 try { watchdog.Start(); } catch { CloseHandle(retained); throw; }
             }
@@ -152,7 +153,7 @@ public sealed class WindowsRuntimeService : ServiceBase
             // DuplicateHandle gives the watchdog an independent object reference, so
             // closing the primary handle cannot invalidate this WaitForSingleObject call.
             WaitForSingleObject(retained, uint.MaxValue);
-            lock (gate) { if (stopping) return; ExitCode = 1066; }
+            lock (gate) { if (stopping || watchdog != Thread.CurrentThread) return; ExitCode = 1066; }
             Stop();
         }
         finally { CloseHandle(retained); }
