@@ -66,7 +66,7 @@ public sealed class WindowsRuntimeService : ServiceBase
         configuration = Absolute(args[5]); controlPolicyPin = Pin(args[6]);
         CanStop = true; CanShutdown = true; AutoLog = false;
     }
-    private static string Pin(string v) { if (!Regex.IsMatch(v, @"\A[0-9A-F]{64}\z")) throw new ArgumentException("SERVICE_PIN_REQUIRED"); return v; }
+    private static string Pin(string value) { if (!Regex.IsMatch(value, @"\A[0-9A-F]{64}\z")) throw new ArgumentException("SERVICE_PIN_REQUIRED"); return value; }
     private static string Absolute(string value) {
         if (string.IsNullOrEmpty(value) || value.IndexOfAny(new char[]{'\0','\r','\n','"'})>=0
             || !Path.IsPathRooted(value) || value.StartsWith(@"\\")
