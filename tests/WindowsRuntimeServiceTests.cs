@@ -39,7 +39,7 @@ public sealed class WindowsRuntimeServiceTests : IDisposable
     void Start() => Call("OnStart", new object[] { new string[0] });
     // python.exe hands over to python3 through /bin/sh, and cmdline reads empty while python3 is exec'd: match python3 itself.
     int[] Runtimes() => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(p => p.All(char.IsDigit)).Where(p => {
-        try { return File.ReadAllText("/proc/" + p + "/cmdline").StartsWith("/usr/bin/python3\0-I\0-B\0" + selector + "\0") && !File.ReadAllText("/proc/" + p + "/stat").Contains(") Z "); }
+        try { return File.ReadAllText("/proc/" + p + "/cmdline").StartsWith("/usr/bin/python3\0-I\0-B\0" + selector + "\0", StringComparison.Ordinal) && !File.ReadAllText("/proc/" + p + "/stat").Contains(") Z "); }
         catch (IOException) { return false; } }).Select(int.Parse).ToArray();
     static void Until(Func<bool> condition) { for (var t = Stopwatch.StartNew(); !condition(); Thread.Sleep(50)) Assert.True(t.ElapsedMilliseconds < 10000); }
 
